@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Collections;
+
+namespace EvlaVia.BookCore.Book
+{
+    /// <summary>
+    /// The expanded collection owns a size that can be modified. 
+    /// </summary>
+    [Serializable()]
+    public class BaseCollectionObject<U, T>: BaseObject
+    {
+        public interface IKey
+        {
+            U Key { get; }
+        }
+
+        #region Member
+
+         private Dictionary<U, T> gCollection = new Dictionary<U, T>();
+        #endregion
+
+
+        /// <summary>
+        /// returns a value T by using a key U.
+        /// </summary>
+        /// <param name="pKey"></param>
+        /// <returns></returns>
+        public virtual T this[U pKey, T pDefaultValue]
+        {
+            get
+            {
+                if (gCollection.ContainsKey(pKey))
+                {
+                    return gCollection[pKey];
+                }
+                return pDefaultValue;
+            }
+        }
+        
+        /// <summary>
+        /// returns a value T by using a key U.
+        /// </summary>
+        /// <param name="pKey"></param>
+        /// <returns></returns>
+        public virtual T this[U pKey]
+        {
+            get 
+            {
+                return gCollection[pKey];
+            }
+            set
+            {
+                gCollection[pKey] = value;
+            }
+        }
+        /// <summary>
+        /// returns a collection of values.
+        /// </summary>
+        public List<T> Values
+        {
+            get
+            {
+                List<T> _Result = new List<T>();
+                IEnumerator<T> _Enumerator = (IEnumerator<T>)gCollection.Values.GetEnumerator();
+                while (_Enumerator.MoveNext()) 
+                {
+                    _Result.Add(_Enumerator.Current);
+                }
+                return _Result;
+            }
+        }
+        /// <summary>
+        /// Gets the collection of keys.
+        /// </summary>
+        public List<U> Keys
+        {
+            get
+            {
+                List<U> _Result = new List<U>();
+                IEnumerator<U> _Enumerator = (IEnumerator<U>)gCollection.Keys.GetEnumerator();
+                while (_Enumerator.MoveNext())
+                {
+                    _Result.Add(_Enumerator.Current);
+                }
+                return _Result;
+            }
+        }
+        /// <summary>
+        /// Returns the size of the collection.
+        /// </summary>
+        public int Count
+        {
+            get 
+            {
+                return gCollection.Count;
+            }
+        }
+        /// <summary>
+        /// clears all of the values in the collection.
+        /// </summary>
+        public void Clear()
+        {
+            gCollection.Clear();
+        }
+
+        /// <summary>
+        /// Removes the value of a corresponsing key in the collection.
+        /// </summary>
+        /// <param name="pKey">the key.</param>
+        public void Remove(U pKey)
+        {
+            if (gCollection.ContainsKey(pKey))
+            {
+                gCollection.Remove(pKey);
+            }
+        }
+        /// <summary>
+        /// Defines whether the collection contains the key.
+        /// </summary>
+        /// <param name="pKey">the key.</param>
+        /// <returns></returns>
+        public bool ContainsKey(U pKey)
+        {
+            return gCollection.ContainsKey(pKey);
+        }
+        /// <summary>
+        /// Defines wether the collection contains the value.
+        /// </summary>
+        /// <param name="pValue">the value.</param>
+        /// <returns></returns>
+        public bool ContainsValue(T pValue)
+        {
+            return gCollection.ContainsValue(pValue);
+        }
+        public void MoveUp(U pKey)
+        {
+
+        }
+        public void MoveDown(U pKey)
+        {
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using EvlaVia.BookCore.BookException;
+
+namespace EvlaVia.BookCore.Book.DefaultValue
+{
+    [Serializable]
+    public class AutoNumber : BaseSettingsObject, IDefault<decimal>
+    {
+        public event EventHandler<NumberRequestArgs> NumberRequest = delegate { };
+
+        #region IDefault Members
+
+        public decimal GetResult(bool pIsPeek)
+        {
+            decimal decNumber = 1;
+
+            NumberRequestArgs args = new NumberRequestArgs();
+            args.IsPeek = pIsPeek;
+
+            NumberRequest(this, args);
+            decNumber = args.Number;
+
+            return decNumber;
+        }
+
+        #endregion
+
+        public class NumberRequestArgs : EventArgs
+        {
+            public bool IsPeek = false;
+            public decimal Number = 1;
+        }
+    }
+}
