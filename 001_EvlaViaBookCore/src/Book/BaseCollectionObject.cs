@@ -39,6 +39,16 @@ namespace EvlaVia.BookCore.Book
         }
         
         /// <summary>
+        /// returns the value of the key, or the type's default when the key is absent.
+        /// </summary>
+        /// <param name="pKey"></param>
+        /// <returns></returns>
+        public T FindValueByKey(U pKey)
+        {
+            return this[pKey, default(T)];
+        }
+
+        /// <summary>
         /// returns a value T by using a key U.
         /// </summary>
         /// <param name="pKey"></param>

@@ -13,7 +13,7 @@ namespace EvlaVia.BookCore.Common
                 /// Returns the default when the column is absent or the value is DB null; enums
                 /// parse from their text, ignoring case.
                 /// </summary>
-                public static T DefaultValue<T>(DataRow pRow, string pFieldName, T pDefaultValue)
+                public static T DefaultValue<T>(this DataRow pRow, string pFieldName, T pDefaultValue)
                 {
                         if (!pRow.Table.Columns.Contains(pFieldName))
                                 return pDefaultValue;

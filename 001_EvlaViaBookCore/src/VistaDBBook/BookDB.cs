@@ -20,7 +20,7 @@ namespace EvlaVia.BookCore.VistaDBBook
         BookSQL _BookSql;
 
         /* Book DB methods ----------------------------------*/
-        public static bool PackBook(string pFileFullName, bool pBackup, DDA.GaugeHookInfo pEvent)
+        public static bool PackBook(string pFileFullName, bool pBackup, GaugeHookInfo pEvent)
         {
             IVistaDBDDA DDA = VistaDBEngine.Connections.OpenDDA();
             if (DDA != null)
@@ -143,6 +143,11 @@ namespace EvlaVia.BookCore.VistaDBBook
         public static bool IsOk()
         {
             return (string.Compare(Info, DECORATION_INFO, false) == 0);
+        }
+
+        public BookDB(string pFileFullName, string pPassword)
+            : this(pFileFullName, pPassword, false)
+        {
         }
 
         public BookDB(string pFileFullName, string pPassword, bool pIsReadOnly)
