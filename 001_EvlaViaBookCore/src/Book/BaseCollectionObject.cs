@@ -145,10 +145,31 @@ namespace EvlaVia.BookCore.Book
         }
         public void MoveUp(U pKey)
         {
-
+            Move(pKey, -1);
         }
         public void MoveDown(U pKey)
         {
+            Move(pKey, 1);
+        }
+        /// <summary>
+        /// Moves the key by the step in the order of Keys and Values; a key at either end stays.
+        /// </summary>
+        private void Move(U pKey, int pStep)
+        {
+            List<U> _Keys = Keys;
+            int _Index = _Keys.IndexOf(pKey);
+            if (_Index < 0 || _Index + pStep < 0 || _Index + pStep >= _Keys.Count)
+            {
+                return;
+            }
+            _Keys.RemoveAt(_Index);
+            _Keys.Insert(_Index + pStep, pKey);
+            Dictionary<U, T> _Collection = new Dictionary<U, T>();
+            foreach (U _Key in _Keys)
+            {
+                _Collection[_Key] = gCollection[_Key];
+            }
+            gCollection = _Collection;
         }
     }
 }

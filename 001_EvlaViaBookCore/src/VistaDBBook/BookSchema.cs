@@ -230,6 +230,13 @@ namespace EvlaVia.BookCore.VistaDBBook
                                 catch (Exception)
                                 {
                                 }
+                                // default options
+                                Default defaultOptions = pTable.Fields[(string)row["INF_FieldName"]].DefaultOptions;
+                                if (defaultOptions != null)
+                                {
+                                    pTable.Fields[(string)row["INF_FieldName"]].StringSettings["default_data"] = defaultOptions.Enabled.ToString();
+                                    pTable.Fields[(string)row["INF_FieldName"]].BinarySettings["default_data"] = defaultOptions.Data;
+                                }
                                 // detail aggregate 
                                 try
                                 {
@@ -258,8 +265,8 @@ namespace EvlaVia.BookCore.VistaDBBook
         {
             pTableSchema.Name = pTable.GetTableName();
             pTableSchema.Description = pTable.Description;
-            pTableSchema.AddColumn(Book.AutoIDFieldName, VistaDBType.Int);
-            pTableSchema.AddColumn(Book.AutoIDParentFieldName, VistaDBType.Int);
+            pTableSchema.AddColumn(Book.AutoIDFieldName, VistaDBType.BigInt);
+            pTableSchema.AddColumn(Book.AutoIDParentFieldName, VistaDBType.BigInt);
             pTableSchema.DefineIndex("Primary Key", Book.AutoIDFieldName, true, true);
             pTableSchema.DefineIdentity(Book.AutoIDFieldName, "1", "1");
             pTableSchema.DefineDefaultValue(Book.AutoIDParentFieldName, "0", false, "");

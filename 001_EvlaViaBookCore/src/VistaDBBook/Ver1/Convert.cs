@@ -368,9 +368,7 @@ namespace EvlaVia.BookCore.VistaDBBook.Ver1
                 return "EvlaVia.BookWindows.Editor.Number.CalcEditor";
             }
             
-            // The prefix es_Builder appears twice in this match, so only that exact doubled text
-            // maps to the progress editor.
-            if (string.Compare(pOldType, "es_Builder.es_Builder.RatingEditor", true) == 0)
+            if (string.Compare(pOldType, "es_Builder.RatingEditor", true) == 0)
             {
                 return "EvlaVia.BookWindows.Editor.Number.ProgressEditor";
             }
