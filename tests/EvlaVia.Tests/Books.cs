@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using EvlaVia.BookCore.Book;
 using EvlaVia.BookCore.VistaDBBook;
@@ -24,17 +25,25 @@ namespace EvlaVia.Tests
             return new BookDB(pPath, "", pReadOnly);
         }
 
-        internal static BookDB New(string pPath = null)
+        internal static BookDB New(string pPath = null, bool pUpdate = true)
         {
             BookDB _DB = Open(pPath ?? NewPath());
             BookSQLCommandResult _Result = _DB.GetBookSql(false).ExecuteCommand(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NewBook.sql")));
             if (_Result.Exception != null) throw _Result.Exception;
+            if (!pUpdate) return _DB;
             Book _Book = new Book();
             _Book.FileFullName = _DB.FileFullName;
             UpdateSchema.UpdateLookup(_DB, _Book);
             UpdateSchema.UpdateResetPattern(_DB, _Book);
             UpdateSchema.UpdateSchedule(_DB);
             return _DB;
+        }
+
+        internal static DataTable Query(BookDB pDB, string pSql)
+        {
+            DataTable _Table = new DataTable();
+            pDB.GetBookSql(false).FillDataTable(pSql, _Table);
+            return _Table;
         }
     }
 }
