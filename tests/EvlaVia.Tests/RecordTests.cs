@@ -49,11 +49,12 @@ namespace EvlaVia.Tests
                 DataRow _New = BookData.WriteEmptyRecord(_DB, _People, 9).Rows[0];
                 Assert.Equal(4L, _New["_auto_id"]);
                 Assert.Equal(9L, _New["_auto_id_parent"]);
-                Assert.Equal("", _New["Name"]);
+                Assert.Equal("walk-in", _New["Name"]);
                 Assert.Equal(7m, _New["Age"]);
                 Assert.Equal(new DateTime(2020, 1, 2), _New["Born"]);
                 Assert.Equal(true, _New["Active"]);
-                Assert.Equal("", _New["Notes"]);
+                Assert.Equal("none", _New["Notes"]);
+                Assert.Equal("none", BookData.ReadTable(_DB, _People, "_auto_id = 2", "").Rows[0]["Notes"]);
                 Assert.True(_New.IsNull("Photo"));
 
                 DataRow _Ann = BookData.ReadTable(_DB, _People, "_auto_id = 1", "").Rows[0];
@@ -61,7 +62,7 @@ namespace EvlaVia.Tests
                 Assert.Equal(5L, _Copy["_auto_id"]);
                 Assert.Equal(new object[] { "Ann", 30m, "note" }, new[] { _Copy["Name"], _Copy["Age"], _Copy["Notes"] });
                 DataRow _Mapped = BookData.WriteEmptyRecord(_DB, _People, 0, _Ann, false, new Dictionary<string, string> { { "Notes", "Name" } }).Rows[0];
-                Assert.Equal(new object[] { "", 7m, "Ann" }, new[] { _Mapped["Name"], _Mapped["Age"], _Mapped["Notes"] });
+                Assert.Equal(new object[] { "walk-in", 7m, "Ann" }, new[] { _Mapped["Name"], _Mapped["Age"], _Mapped["Notes"] });
 
                 VistaDB.DDA.IVistaDBTableSchema _Schema = _DB.OpenTableSchema("Table2");
                 _Schema.DropIdentity("_auto_id");

@@ -18,11 +18,11 @@ namespace EvlaVia.Tests
             _Book.FileFullName = pDB.FileFullName;
             Table _People = _Book.AddNewTable("People", 1);
             _People.Description = "Who";
-            _People.AddNewField("Name", 0, FieldBaseType.String, 40, "Full name", "The name");
+            _People.AddNewField("Name", 0, FieldBaseType.String, 40, "Full name", "The name").DefaultValue = "walk-in";
             _People.AddNewField("Age", 1, FieldBaseType.Number, 10, "Age", "In years");
             _People.AddNewField("Born", 2, FieldBaseType.DateTime, 8, "Born", "");
             _People.AddNewField("Active", 3, FieldBaseType.Boolean, 1, "Active", "");
-            _People.AddNewField("Notes", 4, FieldBaseType.Memo, 0, "Notes", "");
+            _People.AddNewField("Notes", 4, FieldBaseType.Memo, 0, "Notes", "").DefaultValue = "none";
             _People.AddNewField("Photo", 5, FieldBaseType.Image, 0, "Photo", "");
             Table _Orders = _Book.AddNewTable("Orders", 2);
             _Orders.AddNewField("Item", 0, FieldBaseType.String, 20, "Item", "What");
@@ -47,6 +47,7 @@ namespace EvlaVia.Tests
                 Assert.Equal(40m, _Name.Size);
                 Assert.Equal("Full name", _Name.Caption);
                 Assert.Equal("The name", _Name.Description);
+                Assert.Equal(new[] { "walk-in", "none" }, new[] { _Name.DefaultValue, _People.Fields["Notes"].DefaultValue });
                 Assert.Equal("In years", _People.Fields["Age"].Description);
                 Assert.Equal(new[] { FieldBaseType.Number, FieldBaseType.DateTime, FieldBaseType.Boolean, FieldBaseType.Memo, FieldBaseType.Image },
                     new[] { "Age", "Born", "Active", "Notes", "Photo" }.Select(n => _People.Fields[n].BaseType).ToArray());

@@ -299,11 +299,12 @@ namespace EvlaVia.BookCore.VistaDBBook
                     {
                         if (pField.DefaultValue != "")
                         {
-                            if (!pField.DefaultValue.StartsWith("'") && !pField.DefaultValue.EndsWith("'"))
+                            string defaultValue = pField.DefaultValue;
+                            if (!defaultValue.StartsWith("'") && !defaultValue.EndsWith("'"))
                             {
-                                pField.DefaultValue = "'" + pField.DefaultValue + "'";
+                                defaultValue = "'" + defaultValue + "'";
                             }
-                            pTableSchema.DefineDefaultValue(pColumn.Name, pField.DefaultValue, false, "");
+                            pTableSchema.DefineDefaultValue(pColumn.Name, defaultValue, false, "");
                         }
                         else
                         {
