@@ -248,6 +248,14 @@ namespace VistaDB.Provider
         {
             return ++_Row < _Table.Rows.Count;
         }
+
+        /// <summary>
+        /// Drops the rows; the reader reads no more.
+        /// </summary>
+        public void Close()
+        {
+            _Table = new DataTable();
+        }
     }
 
     public class VistaDBDataAdapter : IDisposable

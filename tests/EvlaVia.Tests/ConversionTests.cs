@@ -236,6 +236,9 @@ namespace EvlaVia.Tests
                 BookData.WriteSchedule(_DB, new List<DataRow> { _Stored }, "delete", "g1");
                 Assert.Equal(new object[] { "Loose" }, BookData.ReadSchedules(_DB, null, "", "", "", null, "g1", "", "", false).Tables["Schedules"].Rows.Cast<DataRow>().Select(r => r["Subject"]).ToArray());
                 Assert.Null(BookData.DeleteSchedule(_DB, "g1").Exception);
+                DataTable _Bare = new DataTable();
+                _Bare.Columns.Add("Subject");
+                Assert.ThrowsAny<Exception>(() => BookData.WriteSchedule(_DB, new List<DataRow> { _Bare.Rows.Add("No id") }, "add", "g1"));
                 Assert.Empty(BookData.ReadSchedules(_DB, null, "", "", "", null, "g1", "", "", false).Tables["Schedules"].Rows.Cast<DataRow>());
 
                 BookSQL _Sql = _DB.GetBookSql(false);

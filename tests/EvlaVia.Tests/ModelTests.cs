@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using EvlaVia.BookCore.Book;
 using EvlaVia.BookCore.Book.DefaultValue;
 using EvlaVia.BookCore.Book.View;
@@ -141,6 +144,9 @@ namespace EvlaVia.Tests
             Assert.Equal(4, _ReadAggregate.DetailTableIndex);
             Assert.Equal(AggregateType.Maximum, _ReadAggregate.Aggregate);
             Assert.Null(new AutoIncrement().Deserialize((byte[])null));
+            MemoryStream _Foreign = new MemoryStream();
+            new BinaryFormatter().Serialize(_Foreign, new Version(1, 2));
+            Assert.Throws<SerializationException>(() => new AutoIncrement().Deserialize(_Foreign.ToArray()));
         }
 
         [Fact]
@@ -161,6 +167,9 @@ namespace EvlaVia.Tests
             Assert.Equal("No \\{n:0}", _Escaped.GetResult(false));
             Assert.Single(_Requests);
             Assert.Equal("{n:00", new AutoIncrement { DefaultPattern = "{n:00" }.GetResult(false));
+            AutoIncrement _Mixed = new AutoIncrement { DefaultPattern = "\\{d:yyyy} {n:0}" };
+            _Mixed.NumberRequest += (s, e) => e.Number = 7;
+            Assert.Equal("\\{d:yyyy} 7", _Mixed.GetResult(false));
 
             AutoNumber _Number = new AutoNumber();
             Assert.Equal(1m, _Number.GetResult(false));
@@ -185,6 +194,9 @@ namespace EvlaVia.Tests
             Assert.Equal("Quantity", _Quantity.ToString());
             _Quantity.Aggregate = AggregateType.Sum;
             Assert.Equal("Quantity (Sum)", _Quantity.ToString());
+            Assert.False(_Quantity.IsGrouped);
+            _Quantity.GroupLevel = 1;
+            Assert.True(_Quantity.IsGrouped);
 
             View _View = new View { TableView = _TableView };
             Assert.Equal("New View", _View.GetTitle());

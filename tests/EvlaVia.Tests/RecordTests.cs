@@ -208,6 +208,9 @@ namespace EvlaVia.Tests
                 Field _Item = _Orders.Fields["Item"];
                 _Item.DefaultOptions.Enabled = true;
                 _Item.DefaultOptions.Data = new AutoIncrement { DefaultPattern = "INV-{n:0000}", ResetPattern = "{d:yyyy}" }.Serialize();
+                Field _Year = _Orders.AddNewField("Order year", 2, FieldBaseType.String, 20, "Order year", "");
+                _Year.DefaultOptions.Enabled = true;
+                _Year.DefaultOptions.Data = new AutoIncrement { DefaultPattern = "Y{d:yyyy}" }.Serialize();
                 BookSchema.WriteBook(_DB, _Book);
                 _Orders = BookSchema.ReadBook(_DB).Tables[2];
                 Func<object> _New = () => BookData.WriteEmptyRecord(_DB, _Orders, 0).Rows[0]["Item"];
@@ -218,6 +221,7 @@ namespace EvlaVia.Tests
                 try
                 {
                     Assert.Equal("INV-0001", _New());
+                    Assert.Equal("Y" + DateTime.Now.Year, Books.Query(_DB, "select max([Order year]) from Table2").Rows[0][0]);
                     Assert.Equal("INV-0002", _New());
                     BookData.RollbackDefaultValue(_DB);
                     Assert.Equal("INV-0002", _New());

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using EvlaVia.BookCore.Book;
 using EvlaVia.BookCore.VistaDBBook;
 using EvlaVia.BookCore.VistaDBBook.Update;
@@ -23,6 +25,7 @@ namespace EvlaVia.Tests
                 _Book.BinarySettings["logo"] = new byte[] { 1, 2 };
                 _Book.Tables[1].StringSettings["width"] = "5";
                 _Book.Tables[1].Fields["Age"].BinarySettings["chart"] = new byte[] { 3 };
+                _Book.Tables[1].Fields["Age"].StringSettings["width"] = "9";
                 BookSettings.SaveBookSettings(_Book, _DB, false);
                 _Book.Tables[1].StringSettings["width"] = "6";
                 _Book.StringSettings["Description"] = "Shop two";
@@ -84,6 +87,13 @@ namespace EvlaVia.Tests
                 Assert.True(_DB.CheckPassword(_Table, "secret"));
                 Assert.False(_DB.CheckPassword(_Table, "Secret"));
                 Assert.False(_DB.SetPassword(_Table, "wrong", "other"));
+                Table _Same = new Table();
+                Assert.True(_DB.SetPassword(_Same, "", "secret"));
+                Assert.True(_DB.CheckPassword(_Same, "secret"));
+                Assert.NotEqual(_Table.StringSettings["private_key"], _Same.StringSettings["private_key"]);
+                _Same.StringSettings["private_key"] = Convert.ToBase64String(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes("old")));
+                Assert.True(_DB.CheckPassword(_Same, "old"));
+                Assert.False(_DB.CheckPassword(_Same, "secret"));
 
                 Book _Book = new Book();
                 Assert.False(_DB.IsProtectedBook());

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security;
 using System.Security.Cryptography;
@@ -47,6 +49,7 @@ namespace EvlaVia.BookCore.Book
         {
             object _Object = null;
             BinaryFormatter _BinaryFormatter = new BinaryFormatter();
+            _BinaryFormatter.Binder = new BookSerializationBinder(GetType().Assembly);
             _Object = _BinaryFormatter.Deserialize(pStream);
             return _Object;
         }
@@ -79,6 +82,60 @@ namespace EvlaVia.BookCore.Book
                 _MemoryStream.Position = 0;
                 return Deserialize(_MemoryStream);
             }
+        }
+    }
+
+    /// <summary>
+    /// Lets the binary formatter make only the types of the book, of the assembly that reads,
+    /// plain values, lists and dictionaries of them, and the holders of the delegates that the
+    /// book's events keep; stored bytes that name any other type are refused.
+    /// </summary>
+    internal class BookSerializationBinder : SerializationBinder
+    {
+        private System.Reflection.Assembly _Assembly;
+
+        public BookSerializationBinder(System.Reflection.Assembly pAssembly)
+        {
+            _Assembly = pAssembly;
+        }
+
+        public override Type BindToType(string pAssemblyName, string pTypeName)
+        {
+            Type _Type = Type.GetType(pTypeName + ", " + pAssemblyName);
+            if (_Type == null || !IsAllowed(_Type))
+            {
+                throw new SerializationException("The type " + pTypeName + " is not allowed in a book.");
+            }
+            return _Type;
+        }
+
+        private bool IsAllowed(Type pType)
+        {
+            if (pType.IsArray)
+            {
+                return IsAllowed(pType.GetElementType());
+            }
+            if (pType.Assembly == typeof(object).Assembly)
+            {
+                if (pType.IsGenericType)
+                {
+                    Type _Definition = pType.GetGenericTypeDefinition();
+                    bool _IsComparer = pType.BaseType != null && pType.BaseType.IsGenericType && pType.BaseType.GetGenericTypeDefinition() == typeof(EqualityComparer<>);
+                    if (_Definition != typeof(List<>) && _Definition != typeof(Dictionary<,>) && _Definition != typeof(KeyValuePair<,>) && !_IsComparer)
+                    {
+                        return false;
+                    }
+                    return Array.TrueForAll(pType.GetGenericArguments(), IsAllowed);
+                }
+                return pType.IsPrimitive || pType == typeof(string) || pType == typeof(decimal) || pType == typeof(DateTime) || pType == typeof(TimeSpan) || pType == typeof(Guid)
+                    || pType.FullName == "System.DelegateSerializationHolder" || pType.FullName == "System.DelegateSerializationHolder+DelegateEntry"
+                    || pType.FullName == "System.Reflection.MemberInfoSerializationHolder";
+            }
+            if (pType.Assembly == typeof(BaseObject).Assembly || pType.Assembly == _Assembly)
+            {
+                return !pType.IsGenericType || Array.TrueForAll(pType.GetGenericArguments(), IsAllowed);
+            }
+            return false;
         }
     }
 }

@@ -35,6 +35,10 @@ namespace EvlaVia.BookCore.VistaDBBook
                 {
                     throw new PackBookException(oException, pFileFullName);
                 }
+                finally
+                {
+                    DDA.Dispose();
+                }
             }
             else
             {
@@ -49,6 +53,7 @@ namespace EvlaVia.BookCore.VistaDBBook
         public void Dispose()
         {
             Close();
+            GC.SuppressFinalize(this);
         }
 
         /* ----------------------------------*/
@@ -236,9 +241,7 @@ namespace EvlaVia.BookCore.VistaDBBook
         {
             if (CheckPassword(pSettingObject, pOldPassword))
             {
-                System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
-                byte[] md5Data = md5.ComputeHash(Encoding.UTF8.GetBytes(pNewPassword));
-                string strValue = Convert.ToBase64String(md5Data);
+                string strValue = Convert.ToBase64String(HashPassword(pNewPassword, null));
 
                 pSettingObject.StringSettings["private_key"] = strValue;
                 pSettingObject.BinarySettings["private_key"] = null;
@@ -252,12 +255,11 @@ namespace EvlaVia.BookCore.VistaDBBook
         {
             if (CheckPassword(pUser, pOldPassword))
             {
-                System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
-                byte[] md5Data = md5.ComputeHash(Encoding.UTF8.GetBytes(pPassword));
+                byte[] hashData = HashPassword(pPassword, null);
                 string strPattern = "$_pass";
 
                 List<BookSettings.SettingKeyPair> settings = new List<BookSettings.SettingKeyPair>();
-                settings.Add(new BookSettings.SettingKeyPair(pUser, md5Data));
+                settings.Add(new BookSettings.SettingKeyPair(pUser, hashData));
                 BookSettings.RemoveCustomSettings(this, strPattern);
 
                 if (string.IsNullOrEmpty(pPassword) == false)
@@ -273,17 +275,14 @@ namespace EvlaVia.BookCore.VistaDBBook
 
         public bool CheckPassword(BaseSettingsObject pSettingObject, string pPassword)
         {
-            System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
-            byte[] md5Data = md5.ComputeHash(Encoding.UTF8.GetBytes(pPassword));
-            string strValue = Convert.ToBase64String(md5Data);
-
             string strOldValue = pSettingObject.StringSettings["private_key", ""];
             if (string.IsNullOrEmpty(strOldValue))
             {
                 return true;
             }
 
-            return (string.Compare(strOldValue, strValue, false) == 0);
+            byte[] oldData = Convert.FromBase64String(strOldValue);
+            return (string.Compare(strOldValue, Convert.ToBase64String(HashPassword(pPassword, oldData)), false) == 0);
         }
 
         public bool CheckPassword(string pUser, string pPassword)
@@ -294,10 +293,6 @@ namespace EvlaVia.BookCore.VistaDBBook
 
             if (settings.Count > 0)
 		    {
-                System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
-                byte[] md5Data = md5.ComputeHash(Encoding.UTF8.GetBytes(pPassword));
-                string strValue = Convert.ToBase64String(md5Data);
-
                 List<BookSettings.SettingKeyPair> pairs = settings[strPattern];
                 foreach (BookSettings.SettingKeyPair pair in pairs)
                 { 
@@ -313,7 +308,7 @@ namespace EvlaVia.BookCore.VistaDBBook
                                 return true;
                             }
 
-                            return (string.Compare(strOldValue, strValue, false) == 0);
+                            return (string.Compare(strOldValue, Convert.ToBase64String(HashPassword(pPassword, data)), false) == 0);
                         }
                         else
                         {
@@ -326,6 +321,32 @@ namespace EvlaVia.BookCore.VistaDBBook
 		    }
 		    
             return true;
+        }
+
+        // A password is kept as a random salt and its PBKDF2 hash. Given a stored value, the
+        // password is hashed as that value was: with its salt, or, for a 16-byte value written
+        // by an earlier version, as the MD5 hash that it is.
+        private static byte[] HashPassword(string pPassword, byte[] pStoredData)
+        {
+            if (pStoredData != null && pStoredData.Length == 16)
+            {
+                return System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(pPassword));
+            }
+
+            byte[] salt = new byte[16];
+            if (pStoredData != null && pStoredData.Length > 16)
+            {
+                Array.Copy(pStoredData, salt, 16);
+            }
+            else
+            {
+                System.Security.Cryptography.RandomNumberGenerator.Create().GetBytes(salt);
+            }
+
+            using (System.Security.Cryptography.Rfc2898DeriveBytes pbkdf2 = new System.Security.Cryptography.Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(pPassword), salt, 100000, System.Security.Cryptography.HashAlgorithmName.SHA256))
+            {
+                return salt.Concat(pbkdf2.GetBytes(32)).ToArray();
+            }
         }
 
         public bool IsProtectedBook()

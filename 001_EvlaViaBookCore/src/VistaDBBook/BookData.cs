@@ -375,10 +375,10 @@ namespace EvlaVia.BookCore.VistaDBBook {
                     myResult = pBookSql.ExecuteCommand(myComandList);
                 }
             }
-            catch (Exception) {
+            finally {
+                pBookSql.CloseConnection();
+                pBookSql.Dispose();
             }
-            pBookSql.CloseConnection();
-			pBookSql.Dispose();
 			return myResult;
         }
 		public static void WriteTag(BookDB pBookDB, Book.Table pTable, DataRow pDataRow, string pTag) {
@@ -533,7 +533,7 @@ namespace EvlaVia.BookCore.VistaDBBook {
                                                 myAutoIncrement.FieldRequest += new EventHandler<AutoIncrement.FieldRequestArgs>(OnFieldRequest);
                                                 string myValue = myAutoIncrement.GetResult(IsPeek);
                                                 if (!string.IsNullOrEmpty(myValue)) {
-                                                    string myUpdateCommand = string.Format("update {0} set {1}='{2}' where {3}={4}", pTable.GetTableName(), myField.Name, myValue.Replace("'", "''"), Book.Book.AutoIDFieldName, myAutoIncrementAutoID);
+                                                    string myUpdateCommand = string.Format("update {0} set [{1}]='{2}' where {3}={4}", pTable.GetTableName(), myField.Name, myValue.Replace("'", "''"), Book.Book.AutoIDFieldName, myAutoIncrementAutoID);
                                                     myBookSql.ExecuteCommand(myUpdateCommand);
                                                     myTable.Rows[0][myField.Name] = myValue;
                                                 }
@@ -569,7 +569,7 @@ namespace EvlaVia.BookCore.VistaDBBook {
             if (BookDB != null) {
                 DataTable myDataTable = new DataTable();
                 int myTableIndex = BookField.Owner.Index;
-                string myFieldName = BookField.Name;
+                string myFieldName = EscapeSqlText(BookField.Name);
                 string myResetPattern = EscapeSqlText(e.ResetPattern);
                 string mySql = string.Format("select * from _patterns where PAT_Table_Index = {0} and PAT_FieldName = '{1}' and PAT_ResetPattern = '{2}'", myTableIndex, myFieldName, myResetPattern);
                 string myStatement2 = "";
@@ -757,7 +757,7 @@ namespace EvlaVia.BookCore.VistaDBBook {
                                 myColumnList.Add(string.Format("{0}", GetFieldSQLExpresstion(myField)));
                                 decimal myNum = 0;
                                 if (decimal.TryParse(pWhereValue, out myNum)) {
-                                    myColumnList2.Add(string.Format("#[{0}] = {1}", myField.Name, pWhereValue));
+                                    myColumnList2.Add(string.Format("#[{0}] = {1}", myField.Name, myNum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                                 }
                             }
                         }
@@ -776,9 +776,9 @@ namespace EvlaVia.BookCore.VistaDBBook {
                                 }
                                 decimal myNum = 0;
                                 if (decimal.TryParse(pWhereValue, out myNum)) {
-                                    myColumnList2.Add(string.Format("DATEPART(year, #[{0}]) = {1}", myField.Name, pWhereValue));
-                                    myColumnList2.Add(string.Format("DATEPART(month, #[{0}]) = {1}", myField.Name, pWhereValue));
-                                    myColumnList2.Add(string.Format("DATEPART(day, #[{0}]) = {1}", myField.Name, pWhereValue));
+                                    myColumnList2.Add(string.Format("DATEPART(year, #[{0}]) = {1}", myField.Name, myNum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                                    myColumnList2.Add(string.Format("DATEPART(month, #[{0}]) = {1}", myField.Name, myNum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                                    myColumnList2.Add(string.Format("DATEPART(day, #[{0}]) = {1}", myField.Name, myNum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                                 }
                                 myColumnList2.Add(string.Format("DATEName(weekday, #[{0}]) like '%{1}%'", myField.Name, myEscapedValue));
                                 myColumnList2.Add(string.Format("DATEName(month, #[{0}]) like '%{1}%'", myField.Name, myEscapedValue));

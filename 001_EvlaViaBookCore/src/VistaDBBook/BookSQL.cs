@@ -117,14 +117,20 @@ namespace EvlaVia.BookCore.VistaDBBook
                 OpenConnection();
                 _AutoConnection = true;
             }
-            using (VistaDBCommand _VistaDBCommand = new VistaDBCommand(pSqlStatement))
+            try
             {
-                _VistaDBCommand.Connection = Connection;
-                FillDataTable(_VistaDBCommand, pTable);
+                using (VistaDBCommand _VistaDBCommand = new VistaDBCommand(pSqlStatement))
+                {
+                    _VistaDBCommand.Connection = Connection;
+                    FillDataTable(_VistaDBCommand, pTable);
+                }
             }
-            if (_AutoConnection)
+            finally
             {
-                CloseConnection();
+                if (_AutoConnection)
+                {
+                    CloseConnection();
+                }
             }
         }
         /// <summary>
@@ -201,8 +207,10 @@ namespace EvlaVia.BookCore.VistaDBBook
                         int _Identity = -1;
                         if (_Command.IsIdentity)
                         {
-                            object _ObjIdentity = new VistaDBCommand("select @@IDENTITY", _Command.Command.Connection).ExecuteScalar();
-                            _Identity = Convert.ToInt32(_ObjIdentity);
+                            using (VistaDBCommand _IdentityCommand = new VistaDBCommand("select @@IDENTITY", _Command.Command.Connection))
+                            {
+                                _Identity = Convert.ToInt32(_IdentityCommand.ExecuteScalar());
+                            }
                         }
                         BookSQLCommandResult _CommandResult = new BookSQLCommandResult(_Command, _AffectedRows, _Identity);
                         _Result.Add(_CommandResult);
@@ -230,20 +238,27 @@ namespace EvlaVia.BookCore.VistaDBBook
                 OpenConnection();
                 _AutoConnection = true;
             }
-            using (VistaDBCommand _VistaDBCommand = new VistaDBCommand(pSqlStatement))
+            try
             {
-                _VistaDBCommand.Connection = Connection;
-                VistaDBDataReader _VistaDBDataReader = _VistaDBCommand.ExecuteReader();
-                object _Result = null;
-                if (_VistaDBDataReader.Read())
+                using (VistaDBCommand _VistaDBCommand = new VistaDBCommand(pSqlStatement))
                 {
-                    _Result = _VistaDBDataReader[0];
+                    _VistaDBCommand.Connection = Connection;
+                    VistaDBDataReader _VistaDBDataReader = _VistaDBCommand.ExecuteReader();
+                    object _Result = null;
+                    if (_VistaDBDataReader.Read())
+                    {
+                        _Result = _VistaDBDataReader[0];
+                    }
+                    _VistaDBDataReader.Close();
+                    return _Result;
                 }
+            }
+            finally
+            {
                 if (_AutoConnection)
                 {
                     CloseConnection();
                 }
-                return _Result;
             }
         }
 /// <summary>
@@ -261,25 +276,32 @@ namespace EvlaVia.BookCore.VistaDBBook
             }
 
             List<List<object>> _Result = new List<List<object>>();
-            using (VistaDBCommand _VistaDBCommand = new VistaDBCommand(pSqlStatement))
+            try
             {
-                _VistaDBCommand.Connection = Connection;
-                VistaDBDataReader _VistaDBDataReader = _VistaDBCommand.ExecuteReader();
-                while (_VistaDBDataReader.Read())
+                using (VistaDBCommand _VistaDBCommand = new VistaDBCommand(pSqlStatement))
                 {
-                    List<object> _Data = new List<object>();
-                    for (int i = 0; i < _VistaDBDataReader.FieldCount; i++)
+                    _VistaDBCommand.Connection = Connection;
+                    VistaDBDataReader _VistaDBDataReader = _VistaDBCommand.ExecuteReader();
+                    while (_VistaDBDataReader.Read())
                     {
-                        _Data.Add(_VistaDBDataReader[i]);
+                        List<object> _Data = new List<object>();
+                        for (int i = 0; i < _VistaDBDataReader.FieldCount; i++)
+                        {
+                            _Data.Add(_VistaDBDataReader[i]);
+                        }
+                        if (_Data.Count > 0)
+                            _Result.Add(_Data);
                     }
-                    if (_Data.Count > 0)
-                        _Result.Add(_Data);
+                    _VistaDBDataReader.Close();
+                    return _Result;
                 }
+            }
+            finally
+            {
                 if (_AutoConnection)
                 {
                     CloseConnection();
                 }
-                return _Result;
             }
         }
         /// <summary>
@@ -293,11 +315,9 @@ namespace EvlaVia.BookCore.VistaDBBook
             {
                 OpenConnection();
             }
-            using (VistaDBCommand _VistaDBCommand = new VistaDBCommand())
-            {
-                _VistaDBCommand.Connection = Connection;
-                return new VistaDBBook.BookSQLCommand(_VistaDBCommand, pIsIdentity);
-            }
+            VistaDBCommand _VistaDBCommand = new VistaDBCommand();
+            _VistaDBCommand.Connection = Connection;
+            return new VistaDBBook.BookSQLCommand(_VistaDBCommand, pIsIdentity);
         }
 
         /// <summary>

@@ -302,7 +302,7 @@ namespace EvlaVia.BookCore.VistaDBBook
                             string defaultValue = pField.DefaultValue;
                             if (!defaultValue.StartsWith("'") && !defaultValue.EndsWith("'"))
                             {
-                                defaultValue = "'" + defaultValue + "'";
+                                defaultValue = "'" + defaultValue.Replace("'", "''") + "'";
                             }
                             pTableSchema.DefineDefaultValue(pColumn.Name, defaultValue, false, "");
                         }
@@ -524,6 +524,7 @@ namespace EvlaVia.BookCore.VistaDBBook
                                                 ms.Write(data, 0, data.Length);
                                                 ms.Position = 0;
                                                 var formatter = new BinaryFormatter();
+                                                formatter.Binder = new BookSerializationBinder(typeof(Book).Assembly);
                                                 var dic = formatter.Deserialize(ms) as Dictionary<string, EvlaVia.BookCore.Book.Lookup.LookupReplacement>;
                                                 if (dic != null)
                                                 {

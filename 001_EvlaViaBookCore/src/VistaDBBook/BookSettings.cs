@@ -94,7 +94,7 @@ namespace EvlaVia.BookCore.VistaDBBook
 
         public static void LoadTableSettings(Table pTable, BookSQL pBookSql)
         {
-            LoadSettings(pTable, string.Format("select * from _settings where SET_TBL_Index = {0}", pTable.Index), pBookSql);
+            LoadSettings(pTable, string.Format("select * from _settings where SET_TBL_Index = {0} and SET_FieldName = ''", pTable.Index), pBookSql);
 
             foreach (string strName in pTable.Fields.Keys)
             {

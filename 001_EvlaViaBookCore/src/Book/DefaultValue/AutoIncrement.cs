@@ -195,6 +195,8 @@ namespace EvlaVia.BookCore.Book.DefaultValue
                         }
 
                     }
+                    // A marker kept literal by a backslash has its braces doubled, so that string.Format writes it as it stands.
+                    _Middle = System.Text.RegularExpressions.Regex.Replace(_Middle, @"\\\{[dn]:[^{}]*\}", _Match => _Match.Value.Replace("{", "{{").Replace("}", "}}"));
                     _Result = string.Format(_Middle, _FormatValues.ToArray());
                 }
                 else

@@ -185,7 +185,7 @@ namespace EvlaVia.BookCore.Book.View
 
         public bool IsGrouped
         {
-            get { return GroupLevel >= 0; }
+            get { return GroupLevel > 0; }
         }
 
         public override string ToString()

@@ -291,6 +291,7 @@ namespace EvlaVia.BookCore.VistaDBBook.Ver1
                                         LastConversionErrorList["Field:" + FieldName] = ex.Message;                                        
                                     }
                                 }
+                                NewFieldTable.Dispose();
 
                                 //最後儲存表格設定
                                 BookSettings.SaveTableSettings(t, NewSQL);
