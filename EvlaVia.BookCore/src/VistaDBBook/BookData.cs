@@ -184,7 +184,7 @@ namespace EvlaVia.BookCore.VistaDBBook {
             myColumnList.Add(Book.Book.AutoIDFieldName);
             myColumnList.Add(Book.Book.AutoIDParentFieldName);
             foreach (Book.Field myField in pTable.Fields.Values) {
-                myColumnList.Add(string.Format("{0}", GetFieldSQLExpresstion(myField)));
+                myColumnList.Add(string.Format("{0}", GetFieldSQLExpression(myField)));
             }
             string mySql = string.Format("select false as [$_check], {0} from {1}", string.Join(",", myColumnList.ToArray()), pTable.GetTableName());
             if (!string.IsNullOrEmpty(pWhere)) {
@@ -207,7 +207,7 @@ namespace EvlaVia.BookCore.VistaDBBook {
             myColumnList.Add(Book.Book.AutoIDFieldName);
             myColumnList.Add(Book.Book.AutoIDParentFieldName);
             foreach (Book.Field myField in pFieldList) {
-                myColumnList.Add(string.Format("{0}", GetFieldSQLExpresstion(myField)));
+                myColumnList.Add(string.Format("{0}", GetFieldSQLExpression(myField)));
             }
             string mySql = string.Format("select false as [$_check], {0} from {1}", string.Join(",", myColumnList.ToArray()), pTable.GetTableName());
             if (!string.IsNullOrEmpty(pWhere)) {
@@ -235,28 +235,28 @@ namespace EvlaVia.BookCore.VistaDBBook {
                 if (myFieldView.Visible && myTable.Fields.ContainsKey(myFieldView.FieldName)) {
                     switch (myFieldView.Aggregate) {
                         case Book.AggregateType.None: {
-                                myColumnList.Add(string.Format("{0}", GetFieldSQLExpresstion(myTable.Fields[myFieldView.FieldName])));
-                                myGroupByList.Add(string.Format("{0}", GetFieldSQLExpresstion(myTable.Fields[myFieldView.FieldName], true)));
+                                myColumnList.Add(string.Format("{0}", GetFieldSQLExpression(myTable.Fields[myFieldView.FieldName])));
+                                myGroupByList.Add(string.Format("{0}", GetFieldSQLExpression(myTable.Fields[myFieldView.FieldName], true)));
                             }
                             break;
 						case Book.AggregateType.Sum: {
-								myAggregateList.Add(string.Format("SUM({0}) as [{1}]", GetFieldSQLExpresstion(myTable.Fields[myFieldView.FieldName],true), myFieldView.FieldName));
+								myAggregateList.Add(string.Format("SUM({0}) as [{1}]", GetFieldSQLExpression(myTable.Fields[myFieldView.FieldName],true), myFieldView.FieldName));
 							}
 							break;
 						case Book.AggregateType.Average: {
-								myAggregateList.Add(string.Format("AVG({0}) as [{1}]", GetFieldSQLExpresstion(myTable.Fields[myFieldView.FieldName], true), myFieldView.FieldName));
+								myAggregateList.Add(string.Format("AVG({0}) as [{1}]", GetFieldSQLExpression(myTable.Fields[myFieldView.FieldName], true), myFieldView.FieldName));
 							}
 							break;
 						case Book.AggregateType.Count: {
-								myAggregateList.Add(string.Format("COUNT({0}) as [{1}]", GetFieldSQLExpresstion(myTable.Fields[myFieldView.FieldName], true), myFieldView.FieldName));
+								myAggregateList.Add(string.Format("COUNT({0}) as [{1}]", GetFieldSQLExpression(myTable.Fields[myFieldView.FieldName], true), myFieldView.FieldName));
 							}
 							break;
 						case Book.AggregateType.Maximum: {
-								myAggregateList.Add(string.Format("MAX({0}) as [{1}]", GetFieldSQLExpresstion(myTable.Fields[myFieldView.FieldName], true), myFieldView.FieldName));
+								myAggregateList.Add(string.Format("MAX({0}) as [{1}]", GetFieldSQLExpression(myTable.Fields[myFieldView.FieldName], true), myFieldView.FieldName));
 							}
 							break;
 						case Book.AggregateType.Minimum: {
-								myAggregateList.Add(string.Format("MIN({0}) as [{1}]", GetFieldSQLExpresstion(myTable.Fields[myFieldView.FieldName], true), myFieldView.FieldName));
+								myAggregateList.Add(string.Format("MIN({0}) as [{1}]", GetFieldSQLExpression(myTable.Fields[myFieldView.FieldName], true), myFieldView.FieldName));
 							}
 							break;
 					}
@@ -305,10 +305,10 @@ namespace EvlaVia.BookCore.VistaDBBook {
             }
                      
         }
-        static string GetFieldSQLExpresstion(Book.Field pField) {
-            return GetFieldSQLExpresstion(pField, false);
+        static string GetFieldSQLExpression(Book.Field pField) {
+            return GetFieldSQLExpression(pField, false);
         }
-        static string GetFieldSQLExpresstion(Book.Field pField, bool pForGroupBy) {
+        static string GetFieldSQLExpression(Book.Field pField, bool pForGroupBy) {
             string myFieldStatement = "#[" + pField.Name + "]";
             if (pField.ExpressionType == Book.FieldExpressType.SQLExpression && !string.IsNullOrEmpty(pField.ExpressionString)) {
                 string myExpressString = pField.ExpressionString.Replace('\n', ' ').Replace('\r', ' ');
@@ -324,60 +324,60 @@ namespace EvlaVia.BookCore.VistaDBBook {
 
 		public static BookSQLCommandResult DeleteSchedule(BookDB pBookDB, string pGUID) {
 			BookSQLCommandResult myResult = null;
-            BookSQL pBookSql = pBookDB.GetBookSql(false);
+            BookSQL myBookSql = pBookDB.GetBookSql(false);
             string mySql = string.Format("delete _schedules where GUID='{0}'", EscapeSqlText(pGUID));
-            myResult = pBookSql.ExecuteCommand(mySql);
-			pBookSql.Dispose();
+            myResult = myBookSql.ExecuteCommand(mySql);
+			myBookSql.Dispose();
 			return myResult;
 		}
         public static List<BookSQLCommandResult> WriteSchedule(BookDB pBookDB, List<DataRow> pRows, string pAction, string pGUID) {
             List<BookSQLCommandResult> myResult = new List<BookSQLCommandResult>();
-            BookSQL pBookSql = pBookDB.GetBookSql(false);
+            BookSQL myBookSql = pBookDB.GetBookSql(false);
             try {
-                pBookSql.OpenConnection();
-                List<BookSQLCommand> myComandList = new List<BookSQLCommand>();
+                myBookSql.OpenConnection();
+                List<BookSQLCommand> myCommandList = new List<BookSQLCommand>();
                 string mySql = "";
-                VistaDB.Provider.VistaDBCommand pVistaDbCommand = null;
+                VistaDB.Provider.VistaDBCommand myVistaDbCommand = null;
                 foreach (DataRow myRow in pRows) {
                     mySql = "";
-                    pVistaDbCommand= new VistaDB.Provider.VistaDBCommand();
-                    pVistaDbCommand.Connection = pBookSql.Connection;
+                    myVistaDbCommand= new VistaDB.Provider.VistaDBCommand();
+                    myVistaDbCommand.Connection = myBookSql.Connection;
                     if (string.Compare(pAction, "add", true) == 0) {
                         mySql = "insert into _schedules (UniqueID,Type,StartDate,EndDate,AllDay,Subject,Location,Description,Status,Label,ResourceID,ReminderInfo,RecurrenceInfo,GUID) values ";
                         mySql += " (@UniqueID,@Type,@StartDate,@EndDate,@AllDay,@Subject,@Location,@Description,@Status,@Label,@ResourceID,@ReminderInfo,@RecurrenceInfo,@GUID) ";
-                        pVistaDbCommand.CommandText = mySql;
+                        myVistaDbCommand.CommandText = mySql;
                         foreach (DataColumn myColumn in myRow.Table.Columns) {
-                            pVistaDbCommand.Parameters.Add("@" + myColumn.ColumnName, myRow[myColumn]);
+                            myVistaDbCommand.Parameters.Add("@" + myColumn.ColumnName, myRow[myColumn]);
                         }
-                        pVistaDbCommand.Parameters["@GUID"].Value = pGUID;
-                        myComandList.Add(new BookSQLCommand(pVistaDbCommand,true));
+                        myVistaDbCommand.Parameters["@GUID"].Value = pGUID;
+                        myCommandList.Add(new BookSQLCommand(myVistaDbCommand,true));
                     }
                     else if (string.Compare(pAction, "update", true) == 0) {
                         mySql = "update _schedules set Type=@Type,StartDate=@StartDate,EndDate=@EndDate,";
                         mySql += "AllDay=@AllDay,Subject=@Subject,Location=@Location,Description=@Description,Status=@Status,Label=@Label,";
                         mySql += "ResourceID=@ResourceID,ReminderInfo=@ReminderInfo,RecurrenceInfo=@RecurrenceInfo,GUID=@GUID";
                         mySql += " where UniqueID=@UniqueID";
-                        pVistaDbCommand.CommandText = mySql;
+                        myVistaDbCommand.CommandText = mySql;
                         foreach (DataColumn myColumn in myRow.Table.Columns) {
-                            pVistaDbCommand.Parameters.Add("@" + myColumn.ColumnName, myRow[myColumn]);
+                            myVistaDbCommand.Parameters.Add("@" + myColumn.ColumnName, myRow[myColumn]);
                         }
-                        pVistaDbCommand.Parameters["@GUID"].Value = pGUID;
-                        myComandList.Add(new BookSQLCommand(pVistaDbCommand, true));
+                        myVistaDbCommand.Parameters["@GUID"].Value = pGUID;
+                        myCommandList.Add(new BookSQLCommand(myVistaDbCommand, true));
                     }
                     else if (string.Compare(pAction, "delete", true) == 0) {
                         mySql = "delete _schedules where UniqueID=@UniqueID";
-                        pVistaDbCommand.CommandText = mySql;
-                        pVistaDbCommand.Parameters.Add("@UniqueID", myRow["UniqueID"]);
-                        myComandList.Add(new BookSQLCommand(pVistaDbCommand, true));
+                        myVistaDbCommand.CommandText = mySql;
+                        myVistaDbCommand.Parameters.Add("@UniqueID", myRow["UniqueID"]);
+                        myCommandList.Add(new BookSQLCommand(myVistaDbCommand, true));
                     }
                 }
-                if (myComandList.Count > 0) {
-                    myResult = pBookSql.ExecuteCommand(myComandList);
+                if (myCommandList.Count > 0) {
+                    myResult = myBookSql.ExecuteCommand(myCommandList);
                 }
             }
             finally {
-                pBookSql.CloseConnection();
-                pBookSql.Dispose();
+                myBookSql.CloseConnection();
+                myBookSql.Dispose();
             }
 			return myResult;
         }
@@ -572,7 +572,7 @@ namespace EvlaVia.BookCore.VistaDBBook {
                 string myFieldName = EscapeSqlText(BookField.Name);
                 string myResetPattern = EscapeSqlText(e.ResetPattern);
                 string mySql = string.Format("select * from _patterns where PAT_Table_Index = {0} and PAT_FieldName = '{1}' and PAT_ResetPattern = '{2}'", myTableIndex, myFieldName, myResetPattern);
-                string myStatement2 = "";
+                string myRollbackStatement = "";
                 using (BookSQL myBookSql = BookDB.GetBookSql(false)) {
                     myBookSql.FillDataTable(mySql, myDataTable);
                     if (myDataTable.Rows.Count > 0) {
@@ -583,11 +583,11 @@ namespace EvlaVia.BookCore.VistaDBBook {
                         e.Number = 1;
                         mySql = string.Format("insert into _patterns (PAT_Table_Index,PAT_FieldName,PAT_ResetPattern,PAT_NextValue) values ({0},'{1}','{2}',{3})", myTableIndex, myFieldName, myResetPattern, e.Number + 1);
                     }
-                    myStatement2 = string.Format("update _patterns set PAT_NextValue = PAT_NextValue - 1 where PAT_Table_Index = {0} and PAT_FieldName = '{1}' and PAT_ResetPattern = '{2}'", myTableIndex, myFieldName, myResetPattern);
+                    myRollbackStatement = string.Format("update _patterns set PAT_NextValue = PAT_NextValue - 1 where PAT_Table_Index = {0} and PAT_FieldName = '{1}' and PAT_ResetPattern = '{2}'", myTableIndex, myFieldName, myResetPattern);
                     if (!e.IsPeek) {
                         myBookSql.ExecuteCommand(mySql);
-                        if (!string.IsNullOrEmpty(myStatement2)) {
-                            RollbackStatementList.Add(myStatement2);
+                        if (!string.IsNullOrEmpty(myRollbackStatement)) {
+                            RollbackStatementList.Add(myRollbackStatement);
                         }
                     }
 
@@ -608,11 +608,11 @@ namespace EvlaVia.BookCore.VistaDBBook {
             }
         }
         public static void FreeDetailTable(BookDB pBookDB, Book.Table pTable) {
-            BookSQLCommandResult pBookSQLCommandResult = null;
+            BookSQLCommandResult myBookSQLCommandResult = null;
             using (BookSQL myBookSql = pBookDB.GetBookSql(true)) {
-                pBookSQLCommandResult = myBookSql.ExecuteCommand(string.Format("update _tables set TBL_ParentIndex = 0 where TBL_Index = {0}", pTable.Index));
+                myBookSQLCommandResult = myBookSql.ExecuteCommand(string.Format("update _tables set TBL_ParentIndex = 0 where TBL_Index = {0}", pTable.Index));
             }
-            if (pBookSQLCommandResult.Exception == null) {
+            if (myBookSQLCommandResult.Exception == null) {
                 UpdateField(pBookDB, pTable.GetTableName(), Book.Book.AutoIDParentFieldName, 0, null);
                 pTable.ParentTableIndex = 0;
             }
@@ -739,7 +739,7 @@ namespace EvlaVia.BookCore.VistaDBBook {
 
         public static DataTable SearchTable(BookDB pBookDB, Book.Table pTable, string pWhereValue, bool pSearchString, bool pSearchNumber, bool pSearchDate , bool pSearchBoolean) {
             List<string> myColumnList = new List<string>();
-            List<string> myColumnList2 = new List<string>();
+            List<string> myConditionList = new List<string>();
             myColumnList.Add(Book.Book.AutoIDFieldName);
             myColumnList.Add(Book.Book.AutoIDParentFieldName);
             string myEscapedValue = EscapeSqlText(pWhereValue);
@@ -747,50 +747,50 @@ namespace EvlaVia.BookCore.VistaDBBook {
                 switch (myField.BaseType) {
                     case Book.FieldBaseType.String: {
                             if (pSearchString) {
-                                myColumnList.Add(string.Format("{0}", GetFieldSQLExpresstion(myField)));
-                                myColumnList2.Add(string.Format("#[{0}] like '%{1}%'", myField.Name, myEscapedValue));
+                                myColumnList.Add(string.Format("{0}", GetFieldSQLExpression(myField)));
+                                myConditionList.Add(string.Format("#[{0}] like '%{1}%'", myField.Name, myEscapedValue));
                             }
                         }
                         break;
                     case Book.FieldBaseType.Number: {
                             if (pSearchNumber) {
-                                myColumnList.Add(string.Format("{0}", GetFieldSQLExpresstion(myField)));
+                                myColumnList.Add(string.Format("{0}", GetFieldSQLExpression(myField)));
                                 decimal myNum = 0;
                                 if (decimal.TryParse(pWhereValue, out myNum)) {
-                                    myColumnList2.Add(string.Format("#[{0}] = {1}", myField.Name, myNum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                                    myConditionList.Add(string.Format("#[{0}] = {1}", myField.Name, myNum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                                 }
                             }
                         }
                         break;
                     case Book.FieldBaseType.DateTime: {
                             if (pSearchDate) {
-                                myColumnList.Add(string.Format("{0}", GetFieldSQLExpresstion(myField)));
-                                myColumnList.Add(string.Format("DATEPART(year,{0}) as [{1}_year]", GetFieldSQLExpresstion(myField), myField.Name));
-                                myColumnList.Add(string.Format("DATEPART(month,{0}) as [{1}_month]", GetFieldSQLExpresstion(myField), myField.Name));
-                                myColumnList.Add(string.Format("DATEPART(day,{0}) as [{1}_day]", GetFieldSQLExpresstion(myField), myField.Name));
-                                myColumnList.Add(string.Format("DATEName(weekday,{0}) as [{1}_weekday]", GetFieldSQLExpresstion(myField), myField.Name));
-                                myColumnList.Add(string.Format("DATEName(month,{0}) as [{1}_monthname]", GetFieldSQLExpresstion(myField), myField.Name));
+                                myColumnList.Add(string.Format("{0}", GetFieldSQLExpression(myField)));
+                                myColumnList.Add(string.Format("DATEPART(year,{0}) as [{1}_year]", GetFieldSQLExpression(myField), myField.Name));
+                                myColumnList.Add(string.Format("DATEPART(month,{0}) as [{1}_month]", GetFieldSQLExpression(myField), myField.Name));
+                                myColumnList.Add(string.Format("DATEPART(day,{0}) as [{1}_day]", GetFieldSQLExpression(myField), myField.Name));
+                                myColumnList.Add(string.Format("DATEName(weekday,{0}) as [{1}_weekday]", GetFieldSQLExpression(myField), myField.Name));
+                                myColumnList.Add(string.Format("DATEName(month,{0}) as [{1}_monthname]", GetFieldSQLExpression(myField), myField.Name));
                                 DateTime myDateTime = new DateTime();
                                 if (DateTime.TryParse(pWhereValue, out myDateTime)) {
-                                    myColumnList2.Add(string.Format("#[{0}] = '{1}'", myField.Name, myEscapedValue));
+                                    myConditionList.Add(string.Format("#[{0}] = '{1}'", myField.Name, myEscapedValue));
                                 }
                                 decimal myNum = 0;
                                 if (decimal.TryParse(pWhereValue, out myNum)) {
-                                    myColumnList2.Add(string.Format("DATEPART(year, #[{0}]) = {1}", myField.Name, myNum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
-                                    myColumnList2.Add(string.Format("DATEPART(month, #[{0}]) = {1}", myField.Name, myNum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
-                                    myColumnList2.Add(string.Format("DATEPART(day, #[{0}]) = {1}", myField.Name, myNum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                                    myConditionList.Add(string.Format("DATEPART(year, #[{0}]) = {1}", myField.Name, myNum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                                    myConditionList.Add(string.Format("DATEPART(month, #[{0}]) = {1}", myField.Name, myNum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                                    myConditionList.Add(string.Format("DATEPART(day, #[{0}]) = {1}", myField.Name, myNum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                                 }
-                                myColumnList2.Add(string.Format("DATEName(weekday, #[{0}]) like '%{1}%'", myField.Name, myEscapedValue));
-                                myColumnList2.Add(string.Format("DATEName(month, #[{0}]) like '%{1}%'", myField.Name, myEscapedValue));
+                                myConditionList.Add(string.Format("DATEName(weekday, #[{0}]) like '%{1}%'", myField.Name, myEscapedValue));
+                                myConditionList.Add(string.Format("DATEName(month, #[{0}]) like '%{1}%'", myField.Name, myEscapedValue));
                             }
                         }
                         break;
                     case Book.FieldBaseType.Boolean: {
                             if (pSearchBoolean) {
-                                myColumnList.Add(string.Format("{0}", GetFieldSQLExpresstion(myField)));
+                                myColumnList.Add(string.Format("{0}", GetFieldSQLExpression(myField)));
                                 bool myBool = false;
                                 if (Boolean.TryParse(pWhereValue, out myBool)) {
-                                    myColumnList2.Add(string.Format("#[{0}] = {1}", myField.Name, myBool));
+                                    myConditionList.Add(string.Format("#[{0}] = {1}", myField.Name, myBool));
                                 }
                             }
                         }
@@ -804,11 +804,11 @@ namespace EvlaVia.BookCore.VistaDBBook {
                 }
             }
             string mySql = "";
-            if (myColumnList2.Count <= 0) {
+            if (myConditionList.Count <= 0) {
                 mySql = string.Format("select false as [$_check], {0} from {1} where 1=0", string.Join(",", myColumnList.ToArray()), pTable.GetTableName());
             }
             else {
-                mySql = string.Format("select false as [$_check], {0} from {1} where {2}", string.Join(",", myColumnList.ToArray()), pTable.GetTableName(), string.Join(" or ", myColumnList2.ToArray()));
+                mySql = string.Format("select false as [$_check], {0} from {1} where {2}", string.Join(",", myColumnList.ToArray()), pTable.GetTableName(), string.Join(" or ", myConditionList.ToArray()));
             }
             DataTable myDataTable = new DataTable();
             using (BookSQL myBookSql = pBookDB.GetBookSql(false)) {
