@@ -16,7 +16,7 @@ namespace EvlaVia.BookCore.VistaDBBook
 
         public static void WriteBook(BookDB pBookDB, Book pBook)
         {
-            List<int> tableIndexs = pBookDB.GetAllTablesIndex();
+            List<int> tableIndexes = pBookDB.GetAllTablesIndex();
             foreach (Table tbl in pBook.Tables.Values)
             {
                 WriteTable(pBookDB, tbl);
@@ -24,7 +24,7 @@ namespace EvlaVia.BookCore.VistaDBBook
 
             using (BookSQL bsql = pBookDB.GetBookSql(true))
             {
-                foreach (int tIndex in tableIndexs)
+                foreach (int tIndex in tableIndexes)
                 {
                     if (!pBook.Tables.ContainsKey(tIndex))
                     {
@@ -94,7 +94,7 @@ namespace EvlaVia.BookCore.VistaDBBook
             {
                 //Alter Table
                 List<string> dropCols = new List<string>();
-                Dictionary<string, string> alenCols = new Dictionary<string, string>();
+                Dictionary<string, string> renamedCols = new Dictionary<string, string>();
                 using (IVistaDBTableSchema bt = pBookDB.OpenTableSchema(pTable.GetTableName()))
                 {
                     for (int j = 0; j < bt.ColumnCount; j++)
@@ -115,7 +115,7 @@ namespace EvlaVia.BookCore.VistaDBBook
                             {
                                 if (f.Name != vcols.Name)
                                 {
-                                    alenCols.Add(vcols.Name, f.Name);
+                                    renamedCols.Add(vcols.Name, f.Name);
                                 }
                                 if (BookConvert.ConvertVista2Type(vcols.Type) != f.BaseType
                                     || new decimal(vcols.MaxLength) != f.Size)
@@ -138,9 +138,9 @@ namespace EvlaVia.BookCore.VistaDBBook
                     {
                         bt.DropColumn(cName);
                     }
-                    foreach (string cName in alenCols.Keys)
+                    foreach (string cName in renamedCols.Keys)
                     {
-                        bt.AlterColumnName(cName, alenCols[cName]);
+                        bt.AlterColumnName(cName, renamedCols[cName]);
                     }
                     foreach (Field fld in pTable.GetAllNewFields())
                     {
@@ -177,9 +177,9 @@ namespace EvlaVia.BookCore.VistaDBBook
                 }
             }
             //Write Table Data
-            using (IVistaDBTable fldSchTable = pBookDB.OpenTable(Book.TableSchemaTableName))
+            using (IVistaDBTable tableSchTable = pBookDB.OpenTable(Book.TableSchemaTableName))
             {
-                WriteTableData(fldSchTable, pTable);
+                WriteTableData(tableSchTable, pTable);
             }
             //Write Field Data
             using (IVistaDBTable fldSchTable = pBookDB.OpenTable(Book.FieldSchemaTableName))
@@ -211,11 +211,11 @@ namespace EvlaVia.BookCore.VistaDBBook
                             int i = 0;
                             if (pTable.Fields.ContainsKey((string)row["INF_FieldName"]))
                             {
-                                foreach (string ff in pTable.Fields[(string)row["INF_FieldName"]].Lookup.FieldMappings.Keys)
+                                foreach (string displayField in pTable.Fields[(string)row["INF_FieldName"]].Lookup.FieldMappings.Keys)
                                 {
-                                    string ss = pTable.Fields[(string)row["INF_FieldName"]].Lookup.FieldMappings[ff];
+                                    string displayCaption = pTable.Fields[(string)row["INF_FieldName"]].Lookup.FieldMappings[displayField];
                                     bsql.ExecuteCommand(string.Format("insert into _lookups (LUP_TBL_Index,LUP_FieldName,LUP_DisplayOrder,LUP_DisplayCaption, LUP_DisplayField) values ({0},'{1}',{2},'{3}','{4}') ",
-                                        pTable.Index, ((string)row["INF_FieldName"]).Replace("'", "''"), i, ss.Replace("'", "''"), ff.Replace("'", "''")));
+                                        pTable.Index, ((string)row["INF_FieldName"]).Replace("'", "''"), i, displayCaption.Replace("'", "''"), displayField.Replace("'", "''")));
                                     i++;
                                 }
                                 try
@@ -348,29 +348,29 @@ namespace EvlaVia.BookCore.VistaDBBook
             }
         }
 
-        private static void WriteTableData(IVistaDBTable pFieldTable, Table pTable)
+        private static void WriteTableData(IVistaDBTable pTableSchTable, Table pTable)
         {
-            if (pFieldTable != null)
+            if (pTableSchTable != null)
             {
-                pFieldTable.ResetFilter();
-                pFieldTable.SetFilter(string.Format(Book.BookTableFilter, pTable.Index), true);
-                pFieldTable.First();
-                if (pFieldTable.EndOfTable)
+                pTableSchTable.ResetFilter();
+                pTableSchTable.SetFilter(string.Format(Book.BookTableFilter, pTable.Index), true);
+                pTableSchTable.First();
+                if (pTableSchTable.EndOfTable)
                 {
-                    pFieldTable.Insert();
-                    pFieldTable.PutInt32("TBL_Index", pTable.Index);
-                    pFieldTable.PutInt32("TBL_ParentIndex", pTable.ParentTableIndex);
-                    pFieldTable.PutInt32("TBL_Order", 0);
+                    pTableSchTable.Insert();
+                    pTableSchTable.PutInt32("TBL_Index", pTable.Index);
+                    pTableSchTable.PutInt32("TBL_ParentIndex", pTable.ParentTableIndex);
+                    pTableSchTable.PutInt32("TBL_Order", 0);
                 }
-                pFieldTable.PutString("TBL_Caption", pTable.Caption);
-                pFieldTable.PutString("TBL_Description", pTable.Description);
-                pFieldTable.PutBoolean("TBL_Private", pTable.Private);
-                pFieldTable.PutString("TBL_Group", pTable.Group);
-                pFieldTable.PutString("TBL_Tag", pTable.Tag);
-                pFieldTable.PutString("TBL_Author", pTable.Author);
-                pFieldTable.PutDateTime("TBL_CreatedTime", pTable.CreatedTime);
-                pFieldTable.PutBoolean("TBL_Enabled", pTable.Enabled);
-                pFieldTable.Post();
+                pTableSchTable.PutString("TBL_Caption", pTable.Caption);
+                pTableSchTable.PutString("TBL_Description", pTable.Description);
+                pTableSchTable.PutBoolean("TBL_Private", pTable.Private);
+                pTableSchTable.PutString("TBL_Group", pTable.Group);
+                pTableSchTable.PutString("TBL_Tag", pTable.Tag);
+                pTableSchTable.PutString("TBL_Author", pTable.Author);
+                pTableSchTable.PutDateTime("TBL_CreatedTime", pTable.CreatedTime);
+                pTableSchTable.PutBoolean("TBL_Enabled", pTable.Enabled);
+                pTableSchTable.Post();
             }
         }
 
