@@ -47,16 +47,16 @@ namespace EvlaVia.BookCore.VistaDBBook
                     foreach (int Key in KeyList)
                     {
                         //取得目前表格名稱
-                        string ColumName = string.Format("Table{0}", Key);
+                        string TableName = string.Format("Table{0}", Key);
 
                         //開啟表格架構
-                        var Schema = NewDB.OpenTableSchema(ColumName);
+                        var Schema = NewDB.OpenTableSchema(TableName);
 
                         //清除索引
                         Schema.DropIdentity("_auto_id");
 
                         //重新修改表格
-                        NewDB.AlterTable(ColumName, Schema);
+                        NewDB.AlterTable(TableName, Schema);
 
                         //表格計算器設定為1
                         TableCounter[Key] = 1;
@@ -154,16 +154,16 @@ namespace EvlaVia.BookCore.VistaDBBook
                         // Identity was dropped before copying so the old _auto_id values could be
                         // written as they are; here it is defined again with seed one past the
                         // largest copied id and step 1.
-                        string ColumName = string.Format("Table{0}", Key);
+                        string TableName = string.Format("Table{0}", Key);
 
                         //開啟表格架構
-                        var Schema = NewDB.OpenTableSchema(ColumName);
+                        var Schema = NewDB.OpenTableSchema(TableName);
 
                         //定義索引
                         Schema.DefineIdentity("_auto_id", (TableCounter[Key] + 1).ToString(), "1");
 
                         //重新修改表格
-                        NewDB.AlterTable(ColumName, Schema);
+                        NewDB.AlterTable(TableName, Schema);
                     }
 
                     //結束複製，結束事件

@@ -157,8 +157,8 @@ namespace EvlaVia.BookCore.Book.DefaultValue
                 System.Text.RegularExpressions.MatchEvaluator _MatchEvaluator = OnMatch;
                 _CurrentPattern = _Middle;
                 _CurrentType = ResultType.Timestamp;
-                System.Text.RegularExpressions.Regex _TimstampRegex = new System.Text.RegularExpressions.Regex(@"{d:");
-                _Middle = _TimstampRegex.Replace(_Middle, _MatchEvaluator);
+                System.Text.RegularExpressions.Regex _TimestampRegex = new System.Text.RegularExpressions.Regex(@"{d:");
+                _Middle = _TimestampRegex.Replace(_Middle, _MatchEvaluator);
                 _CurrentPattern = _Middle;
                 _CurrentType = ResultType.NumberIncrement;
                 System.Text.RegularExpressions.Regex _RequestRegex = new System.Text.RegularExpressions.Regex(@"{n:");

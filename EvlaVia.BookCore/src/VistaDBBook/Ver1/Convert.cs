@@ -115,10 +115,10 @@ namespace EvlaVia.BookCore.VistaDBBook.Ver1
                                 t.Group = "";
 
                                 //檢查有無_auto_id_parent
-                                var v_auto_id = TableSchema["_auto_id_parent"];
+                                var v_auto_id_parent = TableSchema["_auto_id_parent"];
                                 // Older tables may lack the parent link column; it is added to the
                                 // schema before the attributes and index below refer to it.
-                                if (v_auto_id == null)
+                                if (v_auto_id_parent == null)
                                 {
                                     TableSchema.AddColumn("_auto_id_parent", VistaDBType.BigInt);
                                 }
@@ -139,9 +139,7 @@ namespace EvlaVia.BookCore.VistaDBBook.Ver1
                                 // The parent relation lives in _setting: a row whose key is
                                 // 'detailsindex' and whose value is this table's index names the
                                 // parent in SET_TBL_Index.
-                                string SQLCmd1 = "select SET_TBL_Index from _setting where SET_Value = '{0}' and SET_Key = 'detailsindex'";
-                                var SQLCmd2 = string.Format(SQLCmd1, t.Index);
-                                OldSQL.FillDataTable(SQLCmd2, SettingTable);
+                                OldSQL.FillDataTable(string.Format("select SET_TBL_Index from _setting where SET_Value = '{0}' and SET_Key = 'detailsindex'", t.Index), SettingTable);
 
                                 // With no such row the parent index keeps the Table object's
                                 // default.
@@ -327,8 +325,6 @@ namespace EvlaVia.BookCore.VistaDBBook.Ver1
         {
             // Old editor names are matched ignoring case; any name not listed maps to an empty
             // string.
-            string NewName = "";
-
             if (string.Compare(pOldType, "es_Builder.StringEditor", true) == 0)
             {
                  return "EvlaVia.BookWindows.Editor.String.StringEditor";
@@ -400,7 +396,7 @@ namespace EvlaVia.BookCore.VistaDBBook.Ver1
                 return "EvlaVia.BookWindows.Editor.Date.VistaDateTimeEditor";
             }
 
-            return NewName;
+            return "";
         }
 
         /// <summary>
