@@ -72,7 +72,7 @@ namespace EvlaVia.BookCore.Book
             get
             {
                 List<T> _Result = new List<T>();
-                IEnumerator<T> _Enumerator = (IEnumerator<T>)gCollection.Values.GetEnumerator();
+                IEnumerator<T> _Enumerator = gCollection.Values.GetEnumerator();
                 while (_Enumerator.MoveNext()) 
                 {
                     _Result.Add(_Enumerator.Current);
@@ -88,7 +88,7 @@ namespace EvlaVia.BookCore.Book
             get
             {
                 List<U> _Result = new List<U>();
-                IEnumerator<U> _Enumerator = (IEnumerator<U>)gCollection.Keys.GetEnumerator();
+                IEnumerator<U> _Enumerator = gCollection.Keys.GetEnumerator();
                 while (_Enumerator.MoveNext())
                 {
                     _Result.Add(_Enumerator.Current);

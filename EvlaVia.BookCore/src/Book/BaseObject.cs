@@ -47,11 +47,9 @@ namespace EvlaVia.BookCore.Book
         /// <returns></returns>
         public object Deserialize(MemoryStream pStream)
         {
-            object _Object = null;
             BinaryFormatter _BinaryFormatter = new BinaryFormatter();
             _BinaryFormatter.Binder = new BookSerializationBinder(GetType().Assembly);
-            _Object = _BinaryFormatter.Deserialize(pStream);
-            return _Object;
+            return _BinaryFormatter.Deserialize(pStream);
         }
 
         /// <summary>

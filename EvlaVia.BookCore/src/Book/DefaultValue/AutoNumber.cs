@@ -12,15 +12,12 @@ namespace EvlaVia.BookCore.Book.DefaultValue
 
         public decimal GetResult(bool pIsPeek)
         {
-            decimal decNumber = 1;
-
             NumberRequestArgs args = new NumberRequestArgs();
             args.IsPeek = pIsPeek;
 
             NumberRequest(this, args);
-            decNumber = args.Number;
 
-            return decNumber;
+            return args.Number;
         }
 
         #endregion
